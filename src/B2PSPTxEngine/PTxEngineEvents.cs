@@ -137,7 +137,7 @@ namespace TELNOVO.PaymentTransactionEngine
                 }
 
                 // Enforce Empty entry not allowed
-                if (!e.AllowEmptyEntry && (e.TagData == null && e.TagData.Length == 0))
+                if (!e.AllowEmptyEntry && (e.TagData == null || e.TagData.Length == 0))
                 {
                     throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.PTXERR_InvalidCardData));
                 }

@@ -5,7 +5,6 @@ namespace TELNOVO.PaymentTransactionEngine
     using System.IO;
     using System.Xml;
     using TELNOVO.PaymentTransactionEngine.HostDrivers;
-    using PTxCore;
 
     internal class StatsObject
     {

@@ -1,4 +1,3 @@
-using PTxCore;
 
 namespace TELNOVO.PaymentTransactionEngine
 {

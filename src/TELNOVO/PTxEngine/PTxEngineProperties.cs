@@ -2,7 +2,7 @@ namespace TELNOVO.PaymentTransactionEngine
 {
     using System;
     using System.Collections.Generic;
-    using PTxCore;
+    using static TELNOVO.PaymentTransactionEngine.PTxCore;
 
     /// <summary>
     /// This is a class of properties for this assembly.
@@ -20,75 +20,64 @@ namespace TELNOVO.PaymentTransactionEngine
         private bool _promptTxnTokenForReturnTxn = false;
 
         private static List<TxnType> _txnTypeListForceManualEntry =
-            new List<TxnType> {   TxnType.Completion,
-                                TxnType.Verify,
-                                TxnType.PreAuthCompletion
+            new List<TxnType> {   TxnType.SalesComp,
+                                TxnType.CardVerification
                             };
 
         private static List<TxnType> _txnTypeListPromptForTipEntry =
-            new List<TxnType> {   TxnType.Purchase,
-                                TxnType.PreAuth };
+            new List<TxnType> {   TxnType.Sales,
+                                TxnType.Preauth };
 
         private static List<TxnType> _txnTypeListPromptForApprovalCode =
-            new List<TxnType> {   TxnType.PreAuth,
-								TxnType.ForcedPost,
-                                TxnType.PreAuthCompletion
+            new List<TxnType> {   TxnType.Preauth,
+								TxnType.ForcedSales,
+                                TxnType.SalesComp
                             };
 
         private static List<TxnType> _txnTypeListPromptForAvs =
-            new List<TxnType> {   TxnType.Purchase,
-                                  TxnType.MailOrderPurchase,
+            new List<TxnType> {   TxnType.Sales,
+                                  TxnType.MotoSales,
                                   TxnType.Refund,
-                                  TxnType.MailOrderRefund,
-                                  TxnType.Completion,
-                                  TxnType.Return
+                                  TxnType.SalesComp
                                };
 
         private static List<TxnType> _txnTypeListPromptForCvv =
-            new List<TxnType> {   TxnType.Purchase,
-                                  TxnType.MailOrderPurchase,
+            new List<TxnType> {   TxnType.Sales,
+                                  TxnType.MotoSales,
                                   TxnType.Refund,
-                                  TxnType.MailOrderRefund,
-                                  TxnType.Completion,
-                                  TxnType.Return
+                                  TxnType.SalesComp
                                };
 
         private static List<TxnType> _txnTypeListServiceCodeChecks =
-            new List<TxnType> {   TxnType.Purchase,
-                                TxnType.Return, 
+            new List<TxnType> {   TxnType.Sales,
                                 TxnType.Refund
                             };
 
         private static List<TxnType> _txnTypeListRequireSignature =
-            new List<TxnType> {   TxnType.Purchase,             
-                                TxnType.PreAuth,
-                                TxnType.PreAuthCompletion,
-                                TxnType.Void,
+            new List<TxnType> {   TxnType.Sales,             
+                                TxnType.Preauth,
+                                TxnType.SalesComp,
+                                TxnType.VoidSales,
                                 TxnType.Refund,
-                                TxnType.Return,
-                                TxnType.StoreAndForward,
-								TxnType.ForcedPost,
-                                TxnType.PurchaseCorrection,
-                                TxnType.FloorLimitReferral
+                                TxnType.OfflineSalesComp,
+								TxnType.ForcedSales
                             };
 
         private static List<TxnType> _txnTypeListStoreInDatabase =
-            new List<TxnType> {   TxnType.Purchase,             
-                                TxnType.PreAuth,
-                                TxnType.PreAuthCompletion,
-                                TxnType.Completion,
+            new List<TxnType> {   TxnType.Sales,             
+                                TxnType.Preauth,
+                                TxnType.SalesComp,
                                 TxnType.Refund,
-                                TxnType.Return,
-                                TxnType.Void,
-                                TxnType.ForcedPost,
-                                TxnType.Verify,
-                                TxnType.StoreAndForward
+                                TxnType.VoidSales,
+                                TxnType.ForcedSales,
+                                TxnType.CardVerification,
+                                TxnType.OfflineSalesComp
                             };
 
         private static List<TxnType> _txnTypeListMerchantStandin =
-            new List<TxnType> {   TxnType.Purchase,
-                                TxnType.Verify,
-                                TxnType.Completion,
+            new List<TxnType> {   TxnType.Sales,
+                                TxnType.CardVerification,
+                                TxnType.SalesComp,
                             };
 
 

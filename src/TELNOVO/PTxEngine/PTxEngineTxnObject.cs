@@ -1,7 +1,6 @@
 namespace TELNOVO.PaymentTransactionEngine
 {
     using System;
-    using PTxCore;
     using TELNOVO.PaymentTransactionEngine.PINPadDrivers;
     using TELNOVO.PaymentTransactionEngine.HostDrivers;
 

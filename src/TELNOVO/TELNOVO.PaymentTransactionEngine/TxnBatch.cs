@@ -9,7 +9,7 @@ using System.Xml;
 using System.Security.Cryptography;
 using TELNOVO.PaymentTransactionEngine.HostDrivers;
 using System.Management;
-using PTxCore;
+using static TELNOVO.PaymentTransactionEngine.PTxCore;
 
 namespace TELNOVO.PaymentTransactionEngine
 {
@@ -88,7 +88,7 @@ namespace TELNOVO.PaymentTransactionEngine
                             }
                         }
                     }
-                    File.Encrypt(databaseFile);
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT) File.Encrypt(databaseFile);
                     PTxEngineUtilities.LogEvent("Batch Database Created: " + databaseFile, System.Diagnostics.EventLogEntryType.Information);
                 }
             }

@@ -2,7 +2,6 @@ namespace TELNOVO.PaymentTransactionEngine
 {
     using System.Collections.Generic;
     using TELNOVO.PaymentTransactionEngine.HostDrivers;
-    using PTxCore;
 
     internal class StatsReport : ReportsBase
     {
