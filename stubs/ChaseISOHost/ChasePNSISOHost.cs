@@ -263,7 +263,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ChasePNSISO
             _batchTotal = 0;
             foreach (TxnRecord txnRecord in txnBatch)
             {
-                if (txnRecord.Voided || txnRecord.SafNotProcessed ||
+                if (txnRecord.SafNotProcessed ||
                     txnRecord.Outcome == PTxCore.TxnOutcome.OfflineApproved || txnRecord.Outcome == PTxCore.TxnOutcome.StandInApproved)
                     continue;
                 _batchTotal += LedgerAmount(txnRecord.TxnType, txnRecord.AuthAmount);
@@ -281,7 +281,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ChasePNSISO
             return Answer(PTxCore.HostResult.Successful, PTxCore.TxnStatus.Success, "00", "BATCH CLOSED");
         }
 
-        // what a transaction adds to the merchant's net total; voids are counted by their source
+        // what a transaction adds to the merchant's net total; a void takes back its source
         private static int LedgerAmount(PTxCore.TxnType txnType, int amount)
         {
             switch (txnType)

@@ -240,14 +240,16 @@ namespace PTxEngine.Tests
                 Assert.Equal(TxnOutcome.Approved, Pos.Outcome(keys));
 
                 pos.PresentCard("EntryMethod=MagStripeSwipe");
-                pos.Sale(1000);
+                Guid voidedID = pos.Sale(1000).TxnRecordObj.ID;
                 pos.Sale(2500);
+                PTxEngineTxnObject voidTxn = pos.Open(TxnType.Sales, -1, voidedID);
+                pos.Run(voidTxn, pos.Engine.StartVoidTransaction(voidTxn), cardReEntry: true);
                 PTxEngineTxnObject settlement = pos.Engine.Open(pos.Config);
                 pos.Engine.HostSettlement(settlement);
 
                 Assert.Equal(TxnOutcome.Successful, Pos.Outcome(settlement));
                 Assert.Contains("SETTLEMENT", pos.Printed.Last());
-                Assert.Contains("$35.00", pos.Printed.Last());
+                Assert.Contains("$25.00", pos.Printed.Last());
                 Assert.Empty(pos.Batch);
 
                 pos.Sale(1000);
