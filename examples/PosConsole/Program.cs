@@ -12,6 +12,7 @@ namespace PosConsole
     /// A point-of-sale console: PosConsole.exe workingFolder command [arguments]
     ///   sale amount [swipe|insert|tap|manual]   void record-guid   batch   settle   stats
     /// Prompts of the engine are answered from standard input, a line each.
+    /// With PTX_COMMS_AGENT=address:port set, the PIN pad is reached through that comms agent.
     /// </summary>
     internal static class Program
     {
@@ -31,6 +32,14 @@ namespace PosConsole
             Config.Merchant.Name = "Corner Store";
             Config.Merchant.Address = "1 Main Street";
             Config.PINPad.PINPadDriverType = PTxCorePINPadDriverType.IngenicoRBA;
+            // PTX_COMMS_AGENT=address:port reaches the PIN pad through a comms agent
+            string agent = Environment.GetEnvironmentVariable("PTX_COMMS_AGENT");
+            if (!string.IsNullOrEmpty(agent))
+            {
+                Config.CommsAgent.EnableCommsAgent = true;
+                Config.CommsAgent.IPAddress = agent.Split(':')[0];
+                Config.CommsAgent.IPPort = int.Parse(agent.Split(':')[1], CultureInfo.InvariantCulture);
+            }
             try
             {
                 _engine = new PTxEngine(args[0]);
