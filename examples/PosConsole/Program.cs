@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
 using TELNOVO.PaymentTransactionEngine;
@@ -42,7 +43,7 @@ namespace PosConsole
             }
             try
             {
-                _engine = new PTxEngine(args[0]);
+                _engine = new PTxEngine(Path.GetFullPath(args[0]));
                 _engine.Events.PosDisplayEvent += (s, e) => { if (e.Text.Length > 0) Console.WriteLine("[POS] " + e.Text); };
                 _engine.Events.PrinterEvent += (s, e) => Console.WriteLine(HtmlToText(e.Text));
                 _engine.Events.EngineCallbackEvent += (s, e) =>
