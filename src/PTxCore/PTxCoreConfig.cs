@@ -80,11 +80,12 @@ namespace TELNOVO.PaymentTransactionEngine
         public string StandinTvrMask { get; set; } = "FCFC00F800";     // TVR bits that refuse a stand-in
         public string StandinTsiMask { get; set; } = "8000";           // TSI bits that must be set for a stand-in
 
+        // VISA, MasterCard, American Express
         public List<PTxCoreConfigAid> Aids { get; set; } = new List<PTxCoreConfigAid>
         {
-            new PTxCoreConfigAid { Aid = "A0000000031010", Label = "VISA CREDIT" },
-            new PTxCoreConfigAid { Aid = "A0000000041010", Label = "MASTERCARD" },
-            new PTxCoreConfigAid { Aid = "A00000002501", Label = "AMERICAN EXPRESS" },
+            new PTxCoreConfigAid { Aid = "A0000000031010" },
+            new PTxCoreConfigAid { Aid = "A0000000041010" },
+            new PTxCoreConfigAid { Aid = "A00000002501" },
         };
 
         public PTxCoreConfigAid RetrieveAid(string aid)
@@ -95,10 +96,11 @@ namespace TELNOVO.PaymentTransactionEngine
 
     public class PTxCoreConfigContactless
     {
+        // VISA, MasterCard
         public List<PTxCoreConfigContactlessAid> Aids { get; set; } = new List<PTxCoreConfigContactlessAid>
         {
-            new PTxCoreConfigContactlessAid { Aid = "A0000000031010", Label = "VISA CREDIT" },
-            new PTxCoreConfigContactlessAid { Aid = "A0000000041010", Label = "MASTERCARD" },
+            new PTxCoreConfigContactlessAid { Aid = "A0000000031010" },
+            new PTxCoreConfigContactlessAid { Aid = "A0000000041010" },
         };
 
         public PTxCoreConfigContactlessAid RetrieveAid(string aid)
@@ -110,14 +112,12 @@ namespace TELNOVO.PaymentTransactionEngine
     public class PTxCoreConfigAid
     {
         public string Aid { get; set; } = "";
-        public string Label { get; set; } = "";
         public bool EnablePanExpiryValidation { get; set; } = true;
     }
 
     public class PTxCoreConfigContactlessAid
     {
         public string Aid { get; set; } = "";
-        public string Label { get; set; } = "";
     }
 
     public class PTxCoreConfigPINPad
