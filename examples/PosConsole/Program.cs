@@ -96,10 +96,12 @@ namespace PosConsole
             return Run(txnObj, _engine.StartVoidTransaction(txnObj), true);
         }
 
-        // the card the PIN pad presents next, set on its settings object as a settings grid does
+        // the card the PIN pad presents next (a fresh card, whatever an earlier run left on the
+        // front panel), set on its settings object as a settings grid does
         private static void PresentCard(string entryMethod)
         {
             object card = PTxEngine.GetPINPadDriverConfigObject(Config.PINPad.PINPadDriverType);
+            card = Activator.CreateInstance(card.GetType());
             var property = card.GetType().GetProperty("EntryMethod");
             property.SetValue(card, Enum.Parse(property.PropertyType, entryMethod));
             PTxEngine.SetPINPadDriverConfigObject(Config.PINPad.PINPadDriverType, card);

@@ -1,7 +1,8 @@
 // Stand-in for the Ingenico RBA PIN pad driver (CybeVoIngenicoRBA): the card reader is a device
 // this machine does not have. Its settings object is the device's front panel: the serial number
 // and the card presented next (entry method, track 2, AID, PIN, credit-or-debit choice, signature).
-// Settings are kept in a file beside this DLL, so every process that loads it presents the same card.
+// Settings are kept in one file per machine, CybeVoIngenicoRBA.xml in the temp folder, so every
+// process on the machine that loads this driver (a POS, a comms agent) presents the same card.
 // From them a card read sets the tags a real reader sets. With no card presented (EntryMethod None)
 // a card read waits until Cancel() or CardWaitSeconds, and reports Cancel or Timeout in Tag_2.
 // The chip answers ARQC on EmvExecute, then TC on EmvFinish when the host's response code (Tag_138)
@@ -53,7 +54,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.IngenicoRBA
 
         private static string SettingsFile
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(IngenicoRBAPINPad).Assembly.Location), "CybeVoIngenicoRBA.xml"); }
+            get { return Path.Combine(Path.GetTempPath(), "CybeVoIngenicoRBA.xml"); }
         }
 
         public static object GetDriverConfigObject()
