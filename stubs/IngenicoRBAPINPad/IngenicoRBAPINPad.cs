@@ -359,8 +359,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.IngenicoRBA
 
         public bool EmvFinish()
         {
-            bool approved = _tagsObj.GetStringValue(TagsObject.Element.Tag_138) == "00" && !Card.DeclineAfterApproval;
-            Generate(Card, approved ? "40" : "00");
+            IngenicoRBAConfig card = Card;
+            bool approved = _tagsObj.GetStringValue(TagsObject.Element.Tag_138) == "00" && !card.DeclineAfterApproval;
+            Generate(card, approved ? "40" : "00");
             return true;
         }
 
