@@ -1188,7 +1188,7 @@ namespace TELNOVO.PaymentTransactionEngine
                 TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PINPadEvent pinpadResult =
                     txnObj.PINPadObj.GetSignatureCapture(null);
                 if (pinpadResult != TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PINPadEvent.Okay)
-                    txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_2, (int)PTxCore.TxnStatus.Success);
+                    txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_2, (int)PTxCore.TxnStatus.Failure);
             }
         }
 
@@ -2265,7 +2265,7 @@ namespace TELNOVO.PaymentTransactionEngine
         {
             switch (txnType)
             {
-                case PTxCore.TxnType.OnlinePinVerification:
+                case PTxCore.TxnType.ChangePin:
                     if (txnObj.PINPadObj.GetOnlinePin(TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PinEntryPrompt.EnterCurrentPin) != TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PINPadEvent.Okay)
                         return PTxEngineStateCode.FinishTxn;
                     if (txnObj.PINPadObj.GetOnlinePin(TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PinEntryPrompt.EnterNewPin) != TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PINPadEvent.Okay)
@@ -2277,7 +2277,7 @@ namespace TELNOVO.PaymentTransactionEngine
                     if (txnObj.PINPadObj.GetOnlinePin(TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PinEntryPrompt.ReEnterPin) != TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PINPadEvent.Okay)
                         return PTxEngineStateCode.FinishTxn;
                     break;
-                case PTxCore.TxnType.ChangePin:
+                case PTxCore.TxnType.OnlinePinVerification:
                     if (txnObj.PINPadObj.GetOnlinePin(TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PinEntryPrompt.EnterPin) != TELNOVO.PaymentTransactionEngine.PINPadDrivers.PINPadBase.PINPadEvent.Okay)
                         return PTxEngineStateCode.FinishTxn;
                     break;

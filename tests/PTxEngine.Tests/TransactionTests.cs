@@ -41,6 +41,11 @@ namespace PTxEngine.Tests
                 Assert.Equal(TxnOutcome.Declined, Pos.Outcome(declined));
                 Assert.Single(pos.Batch);
                 Assert.Contains("Declined", pos.Printed.Last());
+
+                pos.PresentCard("EntryMethod=MagStripeSwipe", "Signs=false");
+                PTxEngineTxnObject unsigned = pos.Sale(1250);
+
+                Assert.Equal(PTxCore.TxnStatus.Failure, (PTxCore.TxnStatus)unsigned.TagsObj.GetIntValue(Element.Tag_2));
             }
         }
 
@@ -223,6 +228,19 @@ namespace PTxEngine.Tests
                     Assert.Equal(txnType != TxnType.ChangePin, pos.States.Contains(PTxEngineStateCode.FinishEmv));
                 }
                 Assert.Empty(pos.Batch);
+
+                pos.Config.BinTable.Insert(0, new PTxCoreConfigBinRange { PanLow = "4111", PanHigh = "4111", CardBrand = PTxCore.CardBrand.Interac, CardType = PTxCore.TxnClass.Debit });
+                pos.PresentCard("EntryMethod=MagStripeSwipe", "Track2=4111111111111111=30121200000000000001");
+                string prompts = "";
+                pos.Engine.DebugEvents.PINPadTraceEvent += (s, e) => prompts += e.TraceText;
+                foreach (TxnType txnType in new[] { TxnType.ChangePin, TxnType.OnlinePinVerification })
+                {
+                    prompts = "";
+                    PTxEngineTxnObject txnObj = pos.Open(txnType, -1);
+                    pos.Run(txnObj, pos.Engine.StartPinTransaction(txnObj), pinTransaction: true);
+
+                    Assert.Equal(txnType == TxnType.ChangePin, prompts.Contains("PIN PROMPT EnterNewPin"));
+                }
             }
         }
 
