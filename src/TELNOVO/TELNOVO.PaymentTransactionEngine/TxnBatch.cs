@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Text;
 using System.Data.SqlServerCe;
@@ -26,7 +27,7 @@ namespace TELNOVO.PaymentTransactionEngine
         {
             _databaseFolder = databaseFolder;
             
-            string seed = "PLACEHOLDER_DATABASE_SEED";
+            string seed = ConfigurationManager.AppSettings["DatabaseSeed"] ?? "PLACEHOLDER_DATABASE_SEED";
             using (MD5 md5Hasher = new MD5CryptoServiceProvider())
             {
                 byte[] hashedString = md5Hasher.ComputeHash(Encoding.ASCII.GetBytes(seed));
