@@ -766,10 +766,10 @@ namespace TELNOVO.PaymentTransactionEngine
         {
             if (txnObj.TagsObj.GetIntValue(TagsObject.Element.Tag_15) == (int)PTxCore.EmvTxnData.Full)
             {
-                byte[] tsi = B2Utilities.StringToHexArray(txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_40756));
-                if (tsi.Length >= 3)
+                byte[] cvmResults = B2Utilities.StringToHexArray(txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_40756));
+                if (cvmResults.Length >= 3)
                 {
-                    int cvmCode = tsi[0] & CvmCodeMask;
+                    int cvmCode = cvmResults[0] & CvmCodeMask;
                     if ((cvmCode == CvmPlaintextPinAndSignature ||
                         cvmCode == CvmEncipheredPinAndSignature ||
                         cvmCode == CvmSignature) &&
@@ -1090,24 +1090,24 @@ namespace TELNOVO.PaymentTransactionEngine
                     break;
             }
 
-            string merchDisplayText = txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_25);
-            string cardHolderDisplayText = txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_24);
+            string cardholderDisplayText = txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_25);
+            string merchantDisplayText = txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_24);
             switch (txnOutcome)
             {
                 case PTxCore.TxnOutcome.Approved:
                 case PTxCore.TxnOutcome.OfflineApproved:
                 case PTxCore.TxnOutcome.StandInApproved:
                 case PTxCore.TxnOutcome.PartialApprovalAvailable:	
-                    if (merchDisplayText.Length == 0)
+                    if (cardholderDisplayText.Length == 0)
                     {
-                        merchDisplayText = Message.GetPINPadText(Message.PINPadMessageID.Approved, (PTxCore.Language)txnObj.TagsObj.GetIntValue(TagsObject.Element.Tag_12));
-                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_25, merchDisplayText);
+                        cardholderDisplayText = Message.GetPINPadText(Message.PINPadMessageID.Approved, (PTxCore.Language)txnObj.TagsObj.GetIntValue(TagsObject.Element.Tag_12));
+                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_25, cardholderDisplayText);
                     }
-                    if (cardHolderDisplayText.Length == 0)
+                    if (merchantDisplayText.Length == 0)
                     {
-                        cardHolderDisplayText = Message.GetOperatorText(Message.OperatorMessageID.AuthorisationCode);
-                        cardHolderDisplayText += " " + txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_137);
-                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_24, cardHolderDisplayText);
+                        merchantDisplayText = Message.GetOperatorText(Message.OperatorMessageID.AuthorisationCode);
+                        merchantDisplayText += " " + txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_137);
+                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_24, merchantDisplayText);
                     }
 
                     break;
@@ -1115,47 +1115,47 @@ namespace TELNOVO.PaymentTransactionEngine
                 case PTxCore.TxnOutcome.OfflineDeclined:
                 case PTxCore.TxnOutcome.CardDeclined:
                 case PTxCore.TxnOutcome.HostError:
-                    if (merchDisplayText.Length == 0)
+                    if (cardholderDisplayText.Length == 0)
                     {
-                        merchDisplayText = Message.GetPINPadText(Message.PINPadMessageID.Declined, (PTxCore.Language)txnObj.TagsObj.GetIntValue(TagsObject.Element.Tag_12));
-                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_25, merchDisplayText);
+                        cardholderDisplayText = Message.GetPINPadText(Message.PINPadMessageID.Declined, (PTxCore.Language)txnObj.TagsObj.GetIntValue(TagsObject.Element.Tag_12));
+                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_25, cardholderDisplayText);
                     }
-                    if (cardHolderDisplayText.Length == 0)
+                    if (merchantDisplayText.Length == 0)
                     {
-                        cardHolderDisplayText = Message.GetOperatorText(Message.OperatorMessageID.TxDeclined);
-                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_24, cardHolderDisplayText);
+                        merchantDisplayText = Message.GetOperatorText(Message.OperatorMessageID.TxDeclined);
+                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_24, merchantDisplayText);
                     }
 
                     break;
                 case PTxCore.TxnOutcome.Successful:
                     break;
                 default:
-                    if (merchDisplayText.Length == 0)
+                    if (cardholderDisplayText.Length == 0)
                     {
-                        merchDisplayText = Message.GetPINPadText(Message.PINPadMessageID.UnsuccessfulTx, (PTxCore.Language)txnObj.TagsObj.GetIntValue(TagsObject.Element.Tag_12));
-                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_25, merchDisplayText);
+                        cardholderDisplayText = Message.GetPINPadText(Message.PINPadMessageID.UnsuccessfulTx, (PTxCore.Language)txnObj.TagsObj.GetIntValue(TagsObject.Element.Tag_12));
+                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_25, cardholderDisplayText);
                     }
-                    if (cardHolderDisplayText.Length == 0)
+                    if (merchantDisplayText.Length == 0)
                     {
-                        cardHolderDisplayText = Message.GetOperatorText(Message.OperatorMessageID.TxUnsuccessful);
-                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_24, cardHolderDisplayText);
+                        merchantDisplayText = Message.GetOperatorText(Message.OperatorMessageID.TxUnsuccessful);
+                        txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_24, merchantDisplayText);
                     }
                     break;
             }
 
-            if (cardHolderDisplayText.Length > 0)
+            if (merchantDisplayText.Length > 0)
             {
-                Events.TriggerEventLog(this, new EventLogArgs(EventLogArgs.Level.Detailed, "Merchant Display: " + cardHolderDisplayText));
-                Events.TriggerPosDisplayEvent(cardHolderDisplayText);
+                Events.TriggerEventLog(this, new EventLogArgs(EventLogArgs.Level.Detailed, "Merchant Display: " + merchantDisplayText));
+                Events.TriggerPosDisplayEvent(merchantDisplayText);
             }
-            if (merchDisplayText.Length > 0)
+            if (cardholderDisplayText.Length > 0)
             {
-                Events.TriggerEventLog(this, new EventLogArgs(EventLogArgs.Level.Detailed, "Cardholder Display: " + merchDisplayText));
+                Events.TriggerEventLog(this, new EventLogArgs(EventLogArgs.Level.Detailed, "Cardholder Display: " + cardholderDisplayText));
                 if (txnObj.PINPadObj.IsCardInserted)
-                    txnObj.PINPadObj.EmvRemoveCard(merchDisplayText);
+                    txnObj.PINPadObj.EmvRemoveCard(cardholderDisplayText);
                 else
                 {
-                    txnObj.PINPadObj.DisplayText(merchDisplayText, false);
+                    txnObj.PINPadObj.DisplayText(cardholderDisplayText, false);
                     Thread.Sleep(2000);
                 }
             }
@@ -1609,7 +1609,7 @@ namespace TELNOVO.PaymentTransactionEngine
         CheckForTxnObjects(txnObj, true, false);
         Events.TriggerPosDisplayEvent(Message.GetOperatorText(Message.OperatorMessageID.InsertCard));
 
-        string initalCardNumber = txnObj.TxnRecordObj.MaskedPan;
+        string initialMaskedPan = txnObj.TxnRecordObj.MaskedPan;
         PTxCore.CardEntryMethod cardEntryMethod = (PTxCore.CardEntryMethod)txnObj.TagsObj.GetIntValue(TagsObject.Element.Tag_10);
 
         txnObj.TagsObj.RemoveTag(TagsObject.Element.Tag_87);
@@ -1704,7 +1704,7 @@ namespace TELNOVO.PaymentTransactionEngine
                 return PTxEngineStateCode.FinishTxn;
         }
 
-        if (initalCardNumber != PciDss.MaskPan(txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_90)))
+        if (initialMaskedPan != PciDss.MaskPan(txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_90)))
         {
             txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_2, (int)PTxCore.TxnStatus.Failure);
             txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_1, (int)PTxCore.TxnOutcome.InvalidTxnDeclined);
@@ -2076,10 +2076,10 @@ namespace TELNOVO.PaymentTransactionEngine
             }
             if (txnObj.TagsObj.GetIntValue(TagsObject.Element.Tag_11) == (int)PTxCore.CardBrand.AmericanExpress)
             {
-                byte[] tsi = B2Utilities.StringToHexArray(txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_40756));
-                if (tsi.Length >= 3)
+                byte[] cvmResults = B2Utilities.StringToHexArray(txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_40756));
+                if (cvmResults.Length >= 3)
                 {
-                    int cvmCode = tsi[0] & CvmCodeMask;
+                    int cvmCode = cvmResults[0] & CvmCodeMask;
                     if (cvmCode == CvmPlaintextPinAndSignature ||
                         cvmCode == CvmEncipheredPinAndSignature ||
                         cvmCode == CvmSignature)
@@ -2108,13 +2108,13 @@ namespace TELNOVO.PaymentTransactionEngine
                 txnObj.TagsObj.SetBoolValue(TagsObject.Element.Tag_23, false);
                 binTableIndex = interacIndex;
                 string track2 = txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_87);
-                int position;
+                int languageIndicator;
                 int rightDelimiter = track2.IndexOf('?');
                 if (rightDelimiter > 0)
-                    position = track2[rightDelimiter - 1];
+                    languageIndicator = track2[rightDelimiter - 1];
                 else
-                    position = track2[track2.Length - 1];
-                switch (position)
+                    languageIndicator = track2[track2.Length - 1];
+                switch (languageIndicator)
                 {
                     case '1':
                         txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_12, (int)PTxCore.Language.English);
@@ -2430,17 +2430,17 @@ namespace TELNOVO.PaymentTransactionEngine
                     track2 += "?";
             }
 
-            int indexSeparator1 = track2.IndexOf(';');
-            int indexSeparator2 = track2.IndexOf('=');
+            int startSentinelIndex = track2.IndexOf(';');
+            int separatorIndex = track2.IndexOf('=');
 
-            if (indexSeparator1 >= 0 && indexSeparator2 > 0 && indexSeparator2 > indexSeparator1)
-                pan = track2.Substring(indexSeparator1 + 1, indexSeparator2 - indexSeparator1 - 1);
+            if (startSentinelIndex >= 0 && separatorIndex > 0 && separatorIndex > startSentinelIndex)
+                pan = track2.Substring(startSentinelIndex + 1, separatorIndex - startSentinelIndex - 1);
 
 
             txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_90, pan);
             if (txnObj.TagsObj.GetStringValue(TagsObject.Element.Tag_24356).Length == 0)
             {
-                string track2ExpiryDate = track2.Substring(indexSeparator2 + 1, 4);
+                string track2ExpiryDate = track2.Substring(separatorIndex + 1, 4);
 
                 txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_24356, track2ExpiryDate);
             }
