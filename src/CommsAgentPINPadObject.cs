@@ -32,8 +32,8 @@ namespace TELNOVO.PaymentTransactionEngine
 				NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
 				binding.SendTimeout = new TimeSpan(0, 0, 125);
 				binding.MaxBufferSize = Int32.MaxValue;
-                binding.MaxReceivedMessageSize = 2147483647;
-				binding.MaxBufferPoolSize = 2147483647;
+                binding.MaxReceivedMessageSize = Int32.MaxValue;
+				binding.MaxBufferPoolSize = Int32.MaxValue;
 
 				_remotePINPadChannel = 
 					new DuplexChannelFactory<PINPadDrivers.ICommsAgentPINPadApi>(this, binding, ep);

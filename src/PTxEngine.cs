@@ -539,7 +539,7 @@ namespace TELNOVO.PaymentTransactionEngine
             LanguageUtils.GetAmountString(txnBaseAmount, txnObj.ConfigObj.Merchant.CurrencyCode));
 
         txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_24362, (int)txnObj.ConfigObj.Merchant.CurrencyCode);
-        txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_11, 0);
+        txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_11, (int)PTxCore.CardBrand.None);
         txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_154, string.Format(CultureInfo.InvariantCulture, "{0:yyMMdd}", DateTime.Now));
         txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_40737, string.Format(CultureInfo.InvariantCulture, "{0:HHmmss}", DateTime.Now));
         txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_12, (int)txnObj.ConfigObj.Merchant.Language);
@@ -1739,7 +1739,7 @@ namespace TELNOVO.PaymentTransactionEngine
 
 
         txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_24362, (int)txnObj.ConfigObj.Merchant.CurrencyCode);
-        txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_11, 0);
+        txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_11, (int)PTxCore.CardBrand.None);
         txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_1, (int)PTxCore.TxnOutcome.Unsuccessful);
         txnObj.TagsObj.SetIntValue(TagsObject.Element.Tag_2, (int)PTxCore.TxnStatus.Success);
         txnObj.TagsObj.SetStringValue(TagsObject.Element.Tag_154, string.Format(CultureInfo.InvariantCulture, "{0:yyMMdd}", DateTime.Now));
