@@ -162,9 +162,7 @@ namespace TELNOVO.PaymentTransactionEngine
                     FileStream filestream = new FileStream(fileName, FileMode.Open);
                     filestream.Close();
                     //Too big?
-                    FileInfo fileInfo = new FileInfo(fileName);
-                    long length = fileInfo.Length;
-                    if (length > MaxTraceFileSize)
+                    if (new FileInfo(fileName).Length > MaxTraceFileSize)
                     {
                         // Delete old backup, move oldfile to backup, start a new file
                         File.Delete(fileName + ".old");

@@ -118,8 +118,7 @@ namespace TELNOVO.PaymentTransactionEngine
                         cmd.Parameters.AddWithValue("@terminalid", terminalID);
                         SqlCeDataReader reader = cmd.ExecuteReader();
                         reader.Read();
-                        int count = ((int)reader["COUNT"]);
-                        return count;
+                        return (int)reader["COUNT"];
                     }
                 }
             }
@@ -535,8 +534,7 @@ namespace TELNOVO.PaymentTransactionEngine
                 foreach (ManagementObject queryObject in results)
                 {
                     // Should only get one, the loop is not needed, but we have to index, and c# doesnt let me index this.
-                    string cpuId = (string)queryObject["ProcessorId"];
-                    return cpuId;
+                    return (string)queryObject["ProcessorId"];
                 }
             }
             return "";
@@ -554,19 +552,19 @@ namespace TELNOVO.PaymentTransactionEngine
         private static string HardwareIdentifier(string wmiClass, string wmiProperty)
         {
             string result = "";
-            using (ManagementClass mc2 = new ManagementClass(wmiClass))
+            using (ManagementClass managementClass = new ManagementClass(wmiClass))
             {
                 //Get all available instances of the class
-                ManagementObjectCollection moc2 = mc2.GetInstances();
+                ManagementObjectCollection instances = managementClass.GetInstances();
 
-                foreach (ManagementObject mo2 in moc2)
+                foreach (ManagementObject instance in instances)
                 {
                     // Jump out of the loop once we've got our first value
                     if (result.Length == 0)
                     {
                         try
                         {
-                            result = mo2[wmiProperty].ToString();
+                            result = instance[wmiProperty].ToString();
                             // Get only the first one
                             break;
                         }
