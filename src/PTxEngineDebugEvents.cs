@@ -111,7 +111,7 @@ namespace TELNOVO.PaymentTransactionEngine
 
         internal void WriteToTraceFile(string fileName, string traceText)
         {
-            // All events are serialized to ensure threads don't customise our traces
+            // All events are serialized to ensure threads don't interleave our traces
             lock (debugEventLock)
             {
                 if ((!_enableLogging) ||

@@ -142,7 +142,7 @@ namespace TELNOVO.PaymentTransactionEngine
                     throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.PTXERR_InvalidCardData));
                 }
 
-                // Enforce RegEx railguard specified
+                // Enforce RegEx validation where specified
                 if ((e.TagData != null && e.TagData.Length > 0) && (regexValidate != null && regexValidate.Length > 0) &&
                     !Regex.IsMatch(e.TagData, regexValidate))
                 {
@@ -215,7 +215,7 @@ namespace TELNOVO.PaymentTransactionEngine
 
         private void WriteToEventLog(EventLogArgs.Level level, string eventText)
         {
-            // All events are serialized to ensure threads don't customise our logs
+            // All events are serialized to ensure threads don't interleave our logs
             lock (eventLock)
             {
                 if ((!EnableLogging) ||
@@ -243,7 +243,7 @@ namespace TELNOVO.PaymentTransactionEngine
 
         private void WriteToEventLog(EventLogArgs.Level level, List<string> eventTextLines)
         {
-            // All events are serialized to ensure threads don't customise our logs
+            // All events are serialized to ensure threads don't interleave our logs
             lock (eventLock)
             {
                 if ((!EnableLogging) ||
@@ -291,7 +291,7 @@ namespace TELNOVO.PaymentTransactionEngine
 
         private void WriteToPrinterFile(string printerText)
         {
-            // All events are serialized to ensure threads don't customise our logs
+            // All events are serialized to ensure threads don't interleave our logs
             lock (eventLock)
             {
                 if ((!EnableLogging) ||
