@@ -107,7 +107,7 @@ namespace TELNOVO.PaymentTransactionEngine
             }
             catch (TargetInvocationException ex)
             {
-                throw new PTxCoreException(ex.InnerException.Message, ex.GetType().Name);
+                throw new PTxCoreException(ex.InnerException.Message, ex.InnerException.GetType().Name);
             }
             catch (Exception ex)
             {
@@ -190,7 +190,7 @@ namespace TELNOVO.PaymentTransactionEngine
             }
             catch (TargetInvocationException ex)
             {
-                throw new PTxCoreException(ex.InnerException.Message, ex.GetType().Name);
+                throw new PTxCoreException(ex.InnerException.Message, ex.InnerException.GetType().Name);
             }
             catch (Exception ex)
             {
@@ -270,7 +270,7 @@ namespace TELNOVO.PaymentTransactionEngine
             }
             catch (TargetInvocationException ex)
             {
-                throw new PTxCoreException(ex.InnerException.Message, ex.GetType().Name);
+                throw new PTxCoreException(ex.InnerException.Message, ex.InnerException.GetType().Name);
             }
             catch (Exception ex)
             {

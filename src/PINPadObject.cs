@@ -97,7 +97,7 @@ namespace TELNOVO.PaymentTransactionEngine
             }
             catch (TargetInvocationException te)
             {
-                throw new PTxCoreException(te.InnerException.Message, te.GetType().Name);
+                throw new PTxCoreException(te.InnerException.Message, te.InnerException.GetType().Name);
             }
             catch (Exception ex)
             {
@@ -169,7 +169,7 @@ namespace TELNOVO.PaymentTransactionEngine
             }
             catch (TargetInvocationException te)
             {
-                throw new PTxCoreException(te.InnerException.Message, te.GetType().Name);
+                throw new PTxCoreException(te.InnerException.Message, te.InnerException.GetType().Name);
             }
             catch (Exception ex)
             {
@@ -241,7 +241,7 @@ namespace TELNOVO.PaymentTransactionEngine
             }
             catch (TargetInvocationException te)
             {
-                throw new PTxCoreException(te.InnerException.Message, te.GetType().Name);
+                throw new PTxCoreException(te.InnerException.Message, te.InnerException.GetType().Name);
             }
             catch (Exception ex)
             {
