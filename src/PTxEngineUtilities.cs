@@ -49,8 +49,8 @@ namespace TELNOVO.PaymentTransactionEngine
                     EventLog.CreateEventSource(source, logName);
                 }
 
-                EventLog el = new EventLog(logName, ".", source);
-                el.WriteEntry(eventString, eventType);
+                using (EventLog el = new EventLog(logName, ".", source))
+                    el.WriteEntry(eventString, eventType);
             }
             catch (Exception ex)
             {
