@@ -44,14 +44,17 @@ namespace TELNOVO.PaymentTransactionEngine
 			}
 			catch (CommunicationObjectFaultedException)
 			{
+				AbortRemotePINPad();
 				throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.CommsAgentError));
 			}
 			catch (FaultException<ExceptionDetail> fault)
 			{
+				AbortRemotePINPad();
 				throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.CommsAgentException) + fault.Message, fault.Detail.Type);
 			}
 			catch (Exception ex)
 			{
+				AbortRemotePINPad();
 				throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.CommsAgentException) + ex.Message, ex.GetType().Name);
 			}
 		}
@@ -77,6 +80,20 @@ namespace TELNOVO.PaymentTransactionEngine
 			catch (Exception)
 			{
 			}
+			finally
+			{
+				if ((_remotePINPadChannel != null)
+				&&  (_remotePINPadChannel.State != CommunicationState.Closed))
+					AbortRemotePINPad();
+			}
+		}
+
+		private void AbortRemotePINPad()
+		{
+			if (_remotePinpadObj != null)
+				((ICommunicationObject)_remotePinpadObj).Abort();
+			if (_remotePINPadChannel != null)
+				_remotePINPadChannel.Abort();
 		}
 
 		public void EventLogEventHandler(EventLogArgs e)
