@@ -184,6 +184,7 @@ namespace TELNOVO.PaymentTransactionEngine
         }
         catch (PTxCoreException ex)
         {
+            PTxEngineCancelEvent -= new EventHandler(txnObj.Cancel);
             if(txnObj.PINPadObj != null && txnObj.PINPadObj.IsOpen)
                 txnObj.PINPadObj.Close();
             if(txnObj.HostObj != null && txnObj.HostObj.IsOpen)
@@ -251,6 +252,7 @@ namespace TELNOVO.PaymentTransactionEngine
         }
         catch (PTxCoreException ex)
         {
+            PTxEngineCancelEvent -= new EventHandler(txnObj.Cancel);
             if (txnObj.PINPadObj != null && txnObj.PINPadObj.IsOpen)
                 txnObj.PINPadObj.Close();
             if (txnObj.HostObj != null && txnObj.HostObj.IsOpen)

@@ -313,6 +313,7 @@ namespace PTxEngine.Tests
         {
             using (Pos pos = new Pos(true))
             {
+                pos.Engine.DebugEvents.EnableLogging = true;
                 pos.PresentCard("SerialNumber=RBA-7777", "Pin=9876");
                 object card = TELNOVO.PaymentTransactionEngine.PTxEngine.GetPINPadDriverConfigObject(pos.Config.PINPad.PINPadDriverType);
                 Assert.Equal("RBA-7777", card.GetType().GetProperty("SerialNumber").GetValue(card));
@@ -327,6 +328,9 @@ namespace PTxEngine.Tests
                 pos.Config.Host.HostDriverType = TELNOVO.PaymentTransactionEngine.HostDrivers.PTxCoreHostDriverType.CredoraxAPI;
                 PTxCoreException noHost = Assert.Throws<PTxCoreException>(() => pos.Engine.Open(pos.Config));
                 Assert.Equal(Message.GetOperatorText(Message.OperatorMessageID.InvalidHostDriver), noHost.Message);
+                // the transaction that failed to open no longer takes the POS's cancel
+                pos.Engine.CancelPTxEngine();
+                Assert.DoesNotContain("CANCEL", File.ReadAllText(pos.In("Traces/PINPad Trace.txt")));
 
                 pos.Config.PINPad.PINPadDriverType = TELNOVO.PaymentTransactionEngine.PINPadDrivers.PTxCorePINPadDriverType.IngenicoCPX8;
                 PTxCoreException noPINPad = Assert.Throws<PTxCoreException>(() => pos.Engine.Open(pos.Config));
